@@ -63,7 +63,7 @@ namespace VitrosConsole.Parser
                             break;
                     }
 
-                    currentSample.Quadrant = line.Substring(44, 1);
+                    currentSample.Quadrant = line.Substring(45, 1);
                     currentSample.Cup = line.Substring(46, 2);
                     // A tray name of 15 blanks becomes "No Tray Name".
                     currentSample.TrayName = line.Substring(48, 15).All(c => Char.IsWhiteSpace(c)) ? "No Tray Name" : line.Substring(48, 15);

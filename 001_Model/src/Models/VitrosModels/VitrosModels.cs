@@ -58,6 +58,8 @@ namespace Model.Models.VitrosModels
         /// </summary>
         Select = 0,
         Batch,
+        Barcode,
+        Manual,
     }
 
 }
