@@ -102,6 +102,7 @@ namespace VitrosConsole
                 Content = new StringContent(jsonContent, Encoding.UTF8, "application/json")
             };
 
+            _persistenceService.Save(samples);
             _logger.LogInformation($"{samples.Count} Samples saved to Database");
             // The response status is read but does not change anything after this point.
             var samplePostResult = await httpClient.SendAsync(vistrosSampleDataPost);

@@ -38,6 +38,8 @@ namespace VitrosConsole
 
                 // Build Service Provider
                 var serviceProvider = services.BuildServiceProvider();
+                // Creates the Samples and Results tables where the database has none yet.
+                serviceProvider.GetService<ApplicationDbContext>().Database.EnsureCreated();
 
                 // Initiate Main Class with service provider
                 logger = serviceProvider.GetService<ILogger<Program>>();
@@ -85,7 +87,15 @@ namespace VitrosConsole
         {
             services.AddSingleton(configuration)
                 .AddDbContext<ApplicationDbContext>(
-                options => options.UseSqlServer(configuration.GetConnectionString("DefaultConnection")),
+                options =>
+                {
+                    // A "Sqlite" connection string, where set, makes SQLite stand in for SQL Server.
+                    string sqliteConnection = configuration.GetConnectionString("Sqlite");
+                    if (sqliteConnection != null)
+                        options.UseSqlite(sqliteConnection);
+                    else
+                        options.UseSqlServer(configuration.GetConnectionString("DefaultConnection"));
+                },
                 ServiceLifetime.Scoped
             )
             // Configure Serial Port settings

@@ -1,0 +1,99 @@
+using Microsoft.Data.Sqlite;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace VitrosConsole.Tests
+{
+    /// <summary>
+    /// Runs the build output of VitrosConsole as a process, beside the hospital API stand-in.
+    /// </summary>
+    public class ProgramTests
+    {
+        private static readonly string Root = FindRoot(AppContext.BaseDirectory);
+        // bin/<Configuration>/net10.0, the same for every project of the build.
+        private static readonly string OutputPath = Path.GetRelativePath(Path.Combine(Root, "tests", "VitrosConsole.Tests"), AppContext.BaseDirectory);
+
+        [Fact]
+        public void NewReport_IsSavedAndPosted_AndQQuits()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(dir, "appsettings.json"), $$"""
+                { "FolderPath": "{{dir}}/in/", "ConnectionStrings": { "Sqlite": "Data Source={{dir}}/vitros.db" } }
+                """);
+            var (api, apiOutput) = Start(Path.Combine(Root, "stubs", "HospitalApi", OutputPath, "HospitalApi.dll"), dir);
+            var (program, programOutput) = Start(Path.Combine(Root, "002_VitrosConsole", OutputPath, "VitrosConsole.dll"), dir);
+            try
+            {
+                WaitFor(() => apiOutput.ToString().Contains("Now listening") && programOutput.ToString().Contains("Press 'q'"));
+                string report = Path.Combine(dir, "report.txt");
+                File.WriteAllLines(report, new[]
+                {
+                    Report.SampleLine("BC1"), Report.ResultLine("GLU", "5.5"), Report.ResultLine("NA", "140"),
+                    Report.SampleLine("BC2"), Report.ResultLine("K", "4.1"),
+                });
+                File.Move(report, Path.Combine(dir, "in", "report.txt"));
+
+                WaitFor(() => apiOutput.ToString().Contains("Sample BC2"));
+                Assert.Contains("MachineCode V250: 2 samples", apiOutput.ToString());
+                Assert.Contains("Sample BC1: 2 results", apiOutput.ToString());
+                using var connection = new SqliteConnection($"Data Source={dir}/vitros.db;Pooling=false");
+                connection.Open();
+                using var command = new SqliteCommand("SELECT s.BarCodeNumber || ':' || COUNT(r.Id) FROM Samples s JOIN Results r ON r.SampleId = s.Id GROUP BY s.Id ORDER BY s.BarCodeNumber", connection);
+                using var reader = command.ExecuteReader();
+                Assert.True(reader.Read() && reader.GetString(0) == "BC1            :2");
+                Assert.True(reader.Read() && reader.GetString(0) == "BC2            :1");
+
+                program.StandardInput.WriteLine("q");
+                Assert.True(program.WaitForExit(30000));
+            }
+            finally
+            {
+                program.Kill();
+                api.Kill();
+            }
+        }
+
+        [Fact]
+        public void Start_WithoutAppSettings_ReportsInitializationFailure()
+        {
+            var (program, output) = Start(Path.Combine(Root, "002_VitrosConsole", OutputPath, "VitrosConsole.dll"), Directory.CreateTempSubdirectory().FullName);
+            Assert.True(program.WaitForExit(30000));
+            program.WaitForExit();
+            Assert.Contains("Failure during Application Initialization", output.ToString());
+        }
+
+        private static (Process, StringBuilder) Start(string dll, string workingDirectory)
+        {
+            var output = new StringBuilder();
+            var process = new Process
+            {
+                StartInfo = new ProcessStartInfo("dotnet", dll)
+                {
+                    WorkingDirectory = workingDirectory,
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true,
+                },
+            };
+            process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            process.Start();
+            process.BeginOutputReadLine();
+            return (process, output);
+        }
+
+        private static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 600 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(condition());
+        }
+
+        private static string FindRoot(string dir) =>
+            Directory.Exists(Path.Combine(dir, "001_Model")) ? dir : FindRoot(Path.GetDirectoryName(dir));
+    }
+}
