@@ -46,8 +46,8 @@ namespace VitrosConsole
         }
 
         /// <summary>
-        /// Only subscribes to the watcher and returns at once. Files are handled later on watcher
-        /// event threads.
+        /// Subscribes to the watcher, opens the analyzer's serial port and returns at once. Files and
+        /// analyzer lines are handled later on watcher and serial port event threads.
         /// </summary>
         public void Start()
         {
@@ -57,6 +57,10 @@ namespace VitrosConsole
             // Only Created events are handled, so later writes to an existing file are never
             // picked up.
             filewatcher.Created += OnVitrosFileAdded;
+
+            SerialPort serialPort = _serialPortListener.GetSerialPort();
+            serialPort.DataReceived += OnDataReceived;
+            serialPort.Open();
         }
 
         private void OnDataReceived(object sender, SerialDataReceivedEventArgs e)
@@ -72,9 +76,9 @@ namespace VitrosConsole
         private void WriteToFile(string data)
         {
             string folderPath = _configuration.GetSection("FolderPath").Value;
-            // The file name is the short date string appended directly to FolderPath, so
-            // FolderPath needs a trailing separator. The date format follows the current culture.
-            string vitrosResultModelPath = folderPath + DateTime.Now.ToShortDateString();
+            // The file name is today's date as yyyy-MM-dd appended directly to FolderPath, so
+            // FolderPath needs a trailing separator.
+            string vitrosResultModelPath = folderPath + DateTime.Now.ToString("yyyy-MM-dd");
             using FileStream fileStream = new FileStream(vitrosResultModelPath, FileMode.Append, FileAccess.Write, FileShare.Read);
             using StreamWriter streamWriter = new StreamWriter(fileStream);
             streamWriter.WriteLine(data);

@@ -9,7 +9,8 @@ using Xunit;
 namespace VitrosConsole.Tests
 {
     /// <summary>
-    /// Runs the build output of VitrosConsole as a process, beside the hospital API stand-in.
+    /// Runs the build output of VitrosConsole as a process, beside the hospital API stand-in and a
+    /// socat pseudo-terminal pair that stands in for the analyzer's serial line.
     /// </summary>
     public class ProgramTests
     {
@@ -18,12 +19,15 @@ namespace VitrosConsole.Tests
         private static readonly string OutputPath = Path.GetRelativePath(Path.Combine(Root, "tests", "VitrosConsole.Tests"), AppContext.BaseDirectory);
 
         [Fact]
-        public void NewReport_IsSavedAndPosted_AndQQuits()
+        public void NewReport_IsSavedAndPosted_AnalyzerLineIsAppended_AndQQuits()
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
             File.WriteAllText(Path.Combine(dir, "appsettings.json"), $$"""
-                { "FolderPath": "{{dir}}/in/", "ConnectionStrings": { "Sqlite": "Data Source={{dir}}/vitros.db" } }
+                { "FolderPath": "{{dir}}/in/", "ConnectionStrings": { "Sqlite": "Data Source={{dir}}/vitros.db" },
+                  "SerialPort": { "PortName": "{{dir}}/port", "BaudRate": 9600, "DataBits": 8, "StopBits": 1, "Parity": "None" } }
                 """);
+            var socat = Process.Start("socat", $"pty,raw,echo=0,link={dir}/analyzer pty,raw,echo=0,link={dir}/port");
+            WaitFor(() => File.Exists(Path.Combine(dir, "port")));
             var (api, apiOutput) = Start(Path.Combine(Root, "stubs", "HospitalApi", OutputPath, "HospitalApi.dll"), dir);
             var (program, programOutput) = Start(Path.Combine(Root, "002_VitrosConsole", OutputPath, "VitrosConsole.dll"), dir);
             try
@@ -47,6 +51,10 @@ namespace VitrosConsole.Tests
                 Assert.True(reader.Read() && reader.GetString(0) == "BC1            :2");
                 Assert.True(reader.Read() && reader.GetString(0) == "BC2            :1");
 
+                File.WriteAllText(Path.Combine(dir, "analyzer"), "ANALYZER LINE 1\n");
+                string dailyFile = Path.Combine(dir, "in", DateTime.Now.ToString("yyyy-MM-dd"));
+                WaitFor(() => File.Exists(dailyFile) && File.ReadAllText(dailyFile).Contains("ANALYZER LINE 1"));
+
                 program.StandardInput.WriteLine("q");
                 Assert.True(program.WaitForExit(30000));
             }
@@ -54,6 +62,7 @@ namespace VitrosConsole.Tests
             {
                 program.Kill();
                 api.Kill();
+                socat.Kill();
             }
         }
 
