@@ -32,7 +32,7 @@ namespace VitrosConsole.Tests
             var (program, programOutput) = Start(Path.Combine(Root, "002_VitrosConsole", OutputPath, "VitrosConsole.dll"), dir);
             try
             {
-                WaitFor(() => apiOutput.ToString().Contains("Now listening") && programOutput.ToString().Contains("Press 'q'"));
+                WaitFor(() => apiOutput().Contains("Now listening") && programOutput().Contains("Press 'q'"));
                 string report = Path.Combine(dir, "report.txt");
                 File.WriteAllLines(report, new[]
                 {
@@ -41,9 +41,9 @@ namespace VitrosConsole.Tests
                 });
                 File.Move(report, Path.Combine(dir, "in", "report.txt"));
 
-                WaitFor(() => apiOutput.ToString().Contains("Sample BC2"));
-                Assert.Contains("MachineCode V250: 2 samples", apiOutput.ToString());
-                Assert.Contains("Sample BC1: 2 results", apiOutput.ToString());
+                WaitFor(() => apiOutput().Contains("Sample BC2"));
+                Assert.Contains("MachineCode V250: 2 samples", apiOutput());
+                Assert.Contains("Sample BC1: 2 results", apiOutput());
                 using var connection = new SqliteConnection($"Data Source={dir}/vitros.db;Pooling=false");
                 connection.Open();
                 using var command = new SqliteCommand("SELECT s.BarCodeNumber || ':' || COUNT(r.Id) FROM Samples s JOIN Results r ON r.SampleId = s.Id GROUP BY s.Id ORDER BY s.BarCodeNumber", connection);
@@ -71,11 +71,12 @@ namespace VitrosConsole.Tests
         {
             var (program, output) = Start(Path.Combine(Root, "002_VitrosConsole", OutputPath, "VitrosConsole.dll"), Directory.CreateTempSubdirectory().FullName);
             Assert.True(program.WaitForExit(30000));
+            // Waits for the end of the redirected output too.
             program.WaitForExit();
-            Assert.Contains("Failure during Application Initialization", output.ToString());
+            Assert.Contains("Failure during Application Initialization", output());
         }
 
-        private static (Process, StringBuilder) Start(string dll, string workingDirectory)
+        private static (Process, Func<string>) Start(string dll, string workingDirectory)
         {
             var output = new StringBuilder();
             var process = new Process
@@ -90,7 +91,7 @@ namespace VitrosConsole.Tests
             process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
             process.Start();
             process.BeginOutputReadLine();
-            return (process, output);
+            return (process, () => { lock (output) return output.ToString(); });
         }
 
         private static void WaitFor(Func<bool> condition)
