@@ -17,6 +17,7 @@ namespace VitrosConsole.Tests
         private static readonly string Root = FindRoot(AppContext.BaseDirectory);
         // bin/<Configuration>/net10.0, the same for every project of the build.
         private static readonly string OutputPath = Path.GetRelativePath(Path.Combine(Root, "tests", "VitrosConsole.Tests"), AppContext.BaseDirectory);
+        private static readonly string ProgramDll = Path.Combine(Root, "002_VitrosConsole", OutputPath, "VitrosConsole.dll");
 
         [Fact]
         public void NewReport_IsSavedAndPosted_AnalyzerLineIsAppended_AndQQuits()
@@ -29,7 +30,7 @@ namespace VitrosConsole.Tests
             var socat = Process.Start("socat", $"pty,raw,echo=0,link={dir}/analyzer pty,raw,echo=0,link={dir}/port");
             WaitFor(() => File.Exists(Path.Combine(dir, "port")));
             var (api, apiOutput) = Start(Path.Combine(Root, "stubs", "HospitalApi", OutputPath, "HospitalApi.dll"), dir);
-            var (program, programOutput) = Start(Path.Combine(Root, "002_VitrosConsole", OutputPath, "VitrosConsole.dll"), dir);
+            var (program, programOutput) = Start(ProgramDll, dir);
             try
             {
                 WaitFor(() => apiOutput().Contains("Now listening") && programOutput().Contains("Press 'q'"));
@@ -69,7 +70,7 @@ namespace VitrosConsole.Tests
         [Fact]
         public void Start_WithoutAppSettings_ReportsInitializationFailure()
         {
-            var (program, output) = Start(Path.Combine(Root, "002_VitrosConsole", OutputPath, "VitrosConsole.dll"), Directory.CreateTempSubdirectory().FullName);
+            var (program, output) = Start(ProgramDll, Directory.CreateTempSubdirectory().FullName);
             Assert.True(program.WaitForExit(30000));
             // Waits for the end of the redirected output too.
             program.WaitForExit();
