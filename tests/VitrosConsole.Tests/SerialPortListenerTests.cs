@@ -12,6 +12,7 @@ namespace VitrosConsole.Tests
             new SerialPortListener(Options.Create(new SerialPortConfig
             {
                 PortName = "COM1", BaudRate = 19200, DataBits = 7, StopBits = stopBits, Parity = parity,
+                FlowControl = "RequestToSend",
             })).GetSerialPort();
 
         [Fact]
@@ -19,7 +20,8 @@ namespace VitrosConsole.Tests
         {
             using SerialPort port = GetSerialPort("Even", 2);
 
-            Assert.Equal((19200, 7, Parity.Even, StopBits.Two), (port.BaudRate, port.DataBits, port.Parity, port.StopBits));
+            Assert.Equal((19200, 7, Parity.Even, StopBits.Two, Handshake.RequestToSend),
+                (port.BaudRate, port.DataBits, port.Parity, port.StopBits, port.Handshake));
             Assert.False(port.IsOpen);
         }
 

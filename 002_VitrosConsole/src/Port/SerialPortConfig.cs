@@ -3,8 +3,8 @@ using System.IO.Ports;
 namespace VitrosConsole.Port
 {
     /// <summary>
-    /// Bound from the "SerialPort" configuration section. Parity must be a Parity enum name, and
-    /// StopBits is cast to the StopBits enum.
+    /// Bound from the "SerialPort" configuration section. Parity must be a Parity enum name,
+    /// FlowControl a Handshake enum name, and StopBits is cast to the StopBits enum.
     /// </summary>
     public class SerialPortConfig
     {

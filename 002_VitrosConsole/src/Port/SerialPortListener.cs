@@ -23,6 +23,8 @@ namespace VitrosConsole.Port
             // The number maps straight onto the enum, so 1 gives One and 2 gives Two.
             serialPort.StopBits = (StopBits)_portConfig.StopBits;
             serialPort.DataBits = _portConfig.DataBits;
+            // FlowControl is a Handshake enum name, read like Parity.
+            serialPort.Handshake = (Handshake)System.Enum.Parse(typeof(Handshake), _portConfig.FlowControl);
             return serialPort;
         }
     }
