@@ -32,9 +32,9 @@ namespace VitrosConsole.Parser
             // Result lines that come before the first sample line attach to this placeholder,
             // which is never added to the result, so they are dropped.
             Sample currentSample = new Sample();
-            // Blank and one-character lines are skipped; every other line is read by fixed column
-            // positions.
-            foreach (var line in reportDataLines.Where(l => l.Length > 1))
+            // Lines too short to hold the line type at column 4 are skipped; every other line is
+            // read by fixed column positions.
+            foreach (var line in reportDataLines.Where(l => l.Length > 4))
             {
                 //Sample line:
                 if (line.Substring(4, 1) == "a")
