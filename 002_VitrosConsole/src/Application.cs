@@ -9,6 +9,7 @@ using System.IO.Ports;
 using System.Text;
 using System.Text.Json;
 using System.Net.Http;
+using System.Threading;
 using VitrosConsole.FolderWatcher;
 using VitrosConsole.Parser;
 using VitrosConsole.Persistence;
@@ -28,6 +29,9 @@ namespace VitrosConsole
         private readonly VitrosParser _vitrosParser;
         private readonly PersistenceService _persistenceService;
         private readonly SerialPortListener _serialPortListener;
+        // Held here, because a watcher that nothing references is collected and stops raising
+        // events.
+        private FileSystemWatcher _filewatcher;
 
         public Application(
             ILogger<Application> logger,
@@ -52,11 +56,11 @@ namespace VitrosConsole
         public void Start()
         {
             string folderPath = _configuration.GetSection("FolderPath").Value;
-            var filewatcher = _folderWatcherService.GetFolderWatcher(folderPath);
+            _filewatcher = _folderWatcherService.GetFolderWatcher(folderPath);
 
-            // Only Created events are handled, so later writes to an existing file are never
-            // picked up.
-            filewatcher.Created += OnVitrosFileAdded;
+            // Only Created events are handled. The handler waits until the writer has closed the
+            // file, and later writes to an existing file are never picked up.
+            _filewatcher.Created += OnVitrosFileAdded;
 
             SerialPort serialPort = _serialPortListener.GetSerialPort();
             serialPort.DataReceived += OnDataReceived;
@@ -67,10 +71,14 @@ namespace VitrosConsole
         {
             SerialPort port = (SerialPort)sender;
             // ReadLine blocks until a newline arrives, so each call forwards exactly one analyzer
-            // line.
-            string data = port.ReadLine();
-            Console.WriteLine($"Data: {data}");
-            WriteToFile(data);
+            // line. Lines that came in the same burst are read too, as no event follows for bytes
+            // already buffered.
+            while (port.BytesToRead > 0)
+            {
+                string data = port.ReadLine();
+                Console.WriteLine($"Data: {data}");
+                WriteToFile(data);
+            }
         }
 
         private void WriteToFile(string data)
@@ -85,32 +93,55 @@ namespace VitrosConsole
         }
 
         /// <summary>
-        /// This is async void because it is an event handler. Exceptions here do not reach Start or
-        /// Main.
+        /// This is async void because it is an event handler. Exceptions would not reach Start or
+        /// Main and would end the process, so they are logged here.
         /// </summary>
         private async void OnVitrosFileAdded(object sender, FileSystemEventArgs e)
         {
             string filePath = e.FullPath;
-            _logger.LogInformation("Detected new file. " + filePath);
-            // Find all vitrosDataModel
-            List<Sample> samples = _vitrosParser.Parse(filePath);
-
-            // Tells the API which analyzer these samples came from.
-            string machineCode = "V250";
-            string jsonContent = JsonSerializer.Serialize(samples);
-            
-            HttpClient httpClient = new HttpClient();
-            string elrifenApiUrl = $"https://localhost:44377/Vitros/ReceiveSample?MachineCode={machineCode}";
-            var vistrosSampleDataPost = new HttpRequestMessage(HttpMethod.Post, elrifenApiUrl)
+            try
             {
-                Content = new StringContent(jsonContent, Encoding.UTF8, "application/json")
-            };
+                _logger.LogInformation("Detected new file. " + filePath);
+                // The analyzer creates the file and then writes it, so parsing waits until the
+                // file can be opened alone, that is, until the writer has closed it.
+                while (true)
+                {
+                    try
+                    {
+                        using (new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.None))
+                            break;
+                    }
+                    catch (IOException) when (File.Exists(filePath))
+                    {
+                        Thread.Sleep(500);
+                    }
+                }
+                // Find all vitrosDataModel
+                List<Sample> samples = _vitrosParser.Parse(filePath);
 
-            _persistenceService.Save(samples);
-            _logger.LogInformation($"{samples.Count} Samples saved to Database");
-            // The response status is read but does not change anything after this point.
-            var samplePostResult = await httpClient.SendAsync(vistrosSampleDataPost);
-            bool isRequestSuccessfull = samplePostResult.IsSuccessStatusCode;
+                // Tells the API which analyzer these samples came from.
+                string machineCode = "V250";
+                string jsonContent = JsonSerializer.Serialize(samples);
+                
+                using HttpClient httpClient = new HttpClient();
+                string elrifenApiUrl = $"https://localhost:44377/Vitros/ReceiveSample?MachineCode={machineCode}";
+                using var vistrosSampleDataPost = new HttpRequestMessage(HttpMethod.Post, elrifenApiUrl)
+                {
+                    Content = new StringContent(jsonContent, Encoding.UTF8, "application/json")
+                };
+
+                _persistenceService.Save(samples);
+                _logger.LogInformation($"{samples.Count} Samples saved to Database");
+                // A failed post is logged; the samples stay saved in the database.
+                using var samplePostResult = await httpClient.SendAsync(vistrosSampleDataPost);
+                bool isRequestSuccessfull = samplePostResult.IsSuccessStatusCode;
+                if (!isRequestSuccessfull)
+                    _logger.LogError($"The API answered {(int)samplePostResult.StatusCode} to the samples of " + filePath);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failure while handling " + filePath);
+            }
         }
     }
 }

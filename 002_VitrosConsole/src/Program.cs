@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using NLog.Extensions.Logging;
 using System;
 using System.IO;
+using System.Threading;
 using VitrosConsole.FolderWatcher;
 using VitrosConsole.Parser;
 using VitrosConsole.Persistence;
@@ -52,9 +53,14 @@ namespace VitrosConsole
                     application.Start();
                     logger.LogInformation("Press 'q' to quit the application.");
                     // Blocks the main thread so the process, and with it the watcher, stays alive.
-                    // Console.Read returns an int that is compared with the char code.
-                    while (Console.Read() != 'q')
+                    // Console.Read returns an int that is compared with the char code. It returns
+                    // -1 at once at the end of the input, where no 'q' can come, so the thread
+                    // sleeps there instead.
+                    int key;
+                    while ((key = Console.Read()) != 'q')
                     {
+                        if (key == -1)
+                            Thread.Sleep(Timeout.Infinite);
                     }
                 }
                 catch (Exception ex)
