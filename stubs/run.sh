@@ -8,11 +8,11 @@ mkdir -p data
 command -v socat >/dev/null || { apt-get update && apt-get install -y socat; }
 dotnet dev-certs https --trust || [ $? -eq 4 ]
 dotnet build HospitalApi
-dotnet build ../002_VitrosConsole
+dotnet build ../VitrosConsole
 dotnet HospitalApi/bin/Debug/net10.0/HospitalApi.dll &
 API_PID=$!
 socat pty,raw,echo=0,link=data/analyzer pty,raw,echo=0,link=data/port &
 SOCAT_PID=$!
 trap 'kill $API_PID $SOCAT_PID' EXIT
 while [ ! -e data/port ]; do sleep 0.1; done
-dotnet ../002_VitrosConsole/bin/Debug/net10.0/VitrosConsole.dll
+dotnet ../VitrosConsole/bin/Debug/net10.0/VitrosConsole.dll

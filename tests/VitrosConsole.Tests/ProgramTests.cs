@@ -23,7 +23,7 @@ namespace VitrosConsole.Tests
         private static readonly string Root = FindRoot(AppContext.BaseDirectory);
         // bin/<Configuration>/net10.0, the same for every project of the build.
         private static readonly string OutputPath = Path.GetRelativePath(Path.Combine(Root, "tests", "VitrosConsole.Tests"), AppContext.BaseDirectory);
-        private static readonly string ProgramDll = Path.Combine(Root, "002_VitrosConsole", OutputPath, "VitrosConsole.dll");
+        private static readonly string ProgramDll = Path.Combine(Root, "VitrosConsole", OutputPath, "VitrosConsole.dll");
         private readonly string dir = Directory.CreateTempSubdirectory().FullName;
         private readonly List<Process> processes = new List<Process>();
 
@@ -160,6 +160,6 @@ namespace VitrosConsole.Tests
         }
 
         private static string FindRoot(string dir) =>
-            Directory.Exists(Path.Combine(dir, "001_Model")) ? dir : FindRoot(Path.GetDirectoryName(dir));
+            Directory.Exists(Path.Combine(dir, "Model")) ? dir : FindRoot(Path.GetDirectoryName(dir));
     }
 }
