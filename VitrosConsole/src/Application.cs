@@ -31,7 +31,7 @@ namespace VitrosConsole
         private readonly SerialPortListener _serialPortListener;
         // Held here, because a watcher that nothing references is collected and stops raising
         // events.
-        private FileSystemWatcher _filewatcher;
+        private FileSystemWatcher _fileWatcher;
 
         public Application(
             ILogger<Application> logger,
@@ -56,11 +56,11 @@ namespace VitrosConsole
         public void Start()
         {
             string folderPath = _configuration.GetSection("FolderPath").Value;
-            _filewatcher = _folderWatcherService.GetFolderWatcher(folderPath);
+            _fileWatcher = _folderWatcherService.GetFolderWatcher(folderPath);
 
             // Only Created events are handled. The handler waits until the writer has closed the
             // file, and later writes to an existing file are never picked up.
-            _filewatcher.Created += OnVitrosFileAdded;
+            _fileWatcher.Created += OnVitrosFileAdded;
 
             SerialPort serialPort = _serialPortListener.GetSerialPort();
             serialPort.DataReceived += OnDataReceived;
@@ -86,8 +86,8 @@ namespace VitrosConsole
             string folderPath = _configuration.GetSection("FolderPath").Value;
             // The file name is today's date as yyyy-MM-dd appended directly to FolderPath, so
             // FolderPath needs a trailing separator.
-            string vitrosResultModelPath = folderPath + DateTime.Now.ToString("yyyy-MM-dd");
-            using FileStream fileStream = new FileStream(vitrosResultModelPath, FileMode.Append, FileAccess.Write, FileShare.Read);
+            string dailyFilePath = folderPath + DateTime.Now.ToString("yyyy-MM-dd");
+            using FileStream fileStream = new FileStream(dailyFilePath, FileMode.Append, FileAccess.Write, FileShare.Read);
             using StreamWriter streamWriter = new StreamWriter(fileStream);
             streamWriter.WriteLine(data);
         }
@@ -116,7 +116,7 @@ namespace VitrosConsole
                         Thread.Sleep(500);
                     }
                 }
-                // Find all vitrosDataModel
+                // Find all samples
                 List<Sample> samples = _vitrosParser.Parse(filePath);
 
                 // Tells the API which analyzer these samples came from.
@@ -125,7 +125,7 @@ namespace VitrosConsole
                 
                 using HttpClient httpClient = new HttpClient();
                 string elrifenApiUrl = $"https://localhost:44377/Vitros/ReceiveSample?MachineCode={machineCode}";
-                using var vistrosSampleDataPost = new HttpRequestMessage(HttpMethod.Post, elrifenApiUrl)
+                using var vitrosSampleDataPost = new HttpRequestMessage(HttpMethod.Post, elrifenApiUrl)
                 {
                     Content = new StringContent(jsonContent, Encoding.UTF8, "application/json")
                 };
@@ -133,9 +133,8 @@ namespace VitrosConsole
                 _persistenceService.Save(samples);
                 _logger.LogInformation($"{samples.Count} Samples saved to Database");
                 // A failed post is logged; the samples stay saved in the database.
-                using var samplePostResult = await httpClient.SendAsync(vistrosSampleDataPost);
-                bool isRequestSuccessfull = samplePostResult.IsSuccessStatusCode;
-                if (!isRequestSuccessfull)
+                using var samplePostResult = await httpClient.SendAsync(vitrosSampleDataPost);
+                if (!samplePostResult.IsSuccessStatusCode)
                     _logger.LogError($"The API answered {(int)samplePostResult.StatusCode} to the samples of " + filePath);
             }
             catch (Exception ex)
