@@ -65,7 +65,7 @@ namespace VitrosConsole
                 }
                 catch (Exception ex)
                 {
-                    logger.LogError(ex, $"Failure during Application run");
+                    logger.LogError(ex, "Failure during Application run");
                     application.Start();
                 }
             }
@@ -74,7 +74,7 @@ namespace VitrosConsole
                 // The logger is null when the failure happens before it was resolved, so the error
                 // goes to the console instead.
                 if (logger != null)
-                    logger.LogError(exp, $"Failure during Application Initialization");
+                    logger.LogError(exp, "Failure during Application Initialization");
                 else
                     Console.WriteLine($"Failure during Application Initialization: {exp}");
             }

@@ -19,12 +19,12 @@ namespace VitrosConsole.Port
             SerialPort serialPort = new SerialPort(_portConfig.PortName);
             serialPort.BaudRate = _portConfig.BaudRate;
             // Enum.Parse is case-sensitive here and throws on an unknown name or a missing value.
-            serialPort.Parity = (Parity)System.Enum.Parse(typeof(Parity), _portConfig.Parity);
+            serialPort.Parity = System.Enum.Parse<Parity>(_portConfig.Parity);
             // The number maps straight onto the enum, so 1 gives One and 2 gives Two.
             serialPort.StopBits = (StopBits)_portConfig.StopBits;
             serialPort.DataBits = _portConfig.DataBits;
             // FlowControl is a Handshake enum name, read like Parity.
-            serialPort.Handshake = (Handshake)System.Enum.Parse(typeof(Handshake), _portConfig.FlowControl);
+            serialPort.Handshake = System.Enum.Parse<Handshake>(_portConfig.FlowControl);
             return serialPort;
         }
     }
